@@ -1,0 +1,9 @@
+namespace Ralneren.Csta.UniConnect.Domain;
+
+public enum ConnectionStatus
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    ConnectionClosed
+}
