@@ -8,5 +8,6 @@ public enum ConnectionStatus
     Disconnected,
     Connecting,
     Connected,
+    Monitoring,
     ConnectionClosed
 }

@@ -36,7 +36,7 @@ public sealed class AppState : IAppState
     {
         _configurationManager = configurationManager;
 
-        ConnectionState = ConnectionStatus.NotEstablished;
+        ConnectionState = ConnectionStatus.Disconnected;
 
         PhoneNumber = _configurationManager.Extension;
         PopupOnExternalNumber = _configurationManager.PopUp;

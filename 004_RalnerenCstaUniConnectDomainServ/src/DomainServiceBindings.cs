@@ -13,6 +13,7 @@ public static class DomainServiceBindings
         services.TryAddSingleton<ConfigurationDefaults>();
         services.AddSingleton<IAppState, AppState>();
         services.AddSingleton<IConfigurationManager, ConfigurationManager>();
+        services.AddSingleton<ILegacySettingsMigration, UserConfigSettingsMigration>();
         services.AddSingleton<INumberFormatter, NumberFormatter>();
 
         services.AddMediatR(cfg => { cfg.RegisterServicesFromAssembly(typeof(DomainServiceBindings).Assembly); });

@@ -2,7 +2,7 @@
  * Contract for the app-wide state that the handlers consult: editable preferences, connection
  * status, user and trunk identity, and events for load, change and connection updates. The relogin
  * handler reads ConnectionState and IsPhoneNumberValid to decide whether to reconnect, and the
- * hotkey handler dials only while ConnectionState is Online.
+ * hotkey handler dials only while ConnectionState is Monitoring.
  */
 using System;
 using System.Collections.Generic;

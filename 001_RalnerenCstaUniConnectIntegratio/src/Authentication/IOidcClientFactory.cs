@@ -5,8 +5,6 @@
 using IdentityModel.OidcClient;
 using Microsoft.Extensions.Options;
 
-using Ralneren.Csta.UniConnect.Domain.Authentication;
-
 namespace Ralneren.Csta.UniConnect.Integration.Authentication;
 
 public interface IOidcClientFactory

@@ -57,7 +57,7 @@ public sealed class CstaClient : BaseCstaSignalRClient, ICstaClient
     public override async Task OnClosed(Exception exception)
     {
         _logger.LogInformation("CstaClient connection closed.");
-        await _sender.Send(new ConnectionStateUpdatedEvent(ConnectionStatus.ConnectionLost));
+        await _sender.Send(new ConnectionStateUpdatedEvent(ConnectionStatus.ConnectionClosed));
     }
 
     public override async Task OnReconnected(string connectionId)
@@ -72,7 +72,7 @@ public sealed class CstaClient : BaseCstaSignalRClient, ICstaClient
     public override async Task OnReconnecting(Exception exception)
     {
         _logger.LogWarning($"CstaClient reconnecting. Error was: {exception.Message}");
-        await _sender.Send(new ConnectionStateUpdatedEvent(ConnectionStatus.Reconnecting));
+        await _sender.Send(new ConnectionStateUpdatedEvent(ConnectionStatus.Connecting));
     }
 
     public override Task ConnectionCleared(ConnectionClearedEvent message)
@@ -147,11 +147,11 @@ public sealed class CstaClient : BaseCstaSignalRClient, ICstaClient
         }
     }
 
-    public override Task MonitorStarted(MonitorStartedEvent message)
+    public override async Task MonitorStarted(MonitorStartedEvent message)
     {
         _logger.LogInformation("MonitorStartedEvent received for {deviceId}", message.MonitoredConnection.DeviceId);
 
-        return Task.CompletedTask;
+        await _sender.Send(new ConnectionStateUpdatedEvent(ConnectionStatus.Monitoring));
     }
 
     public async Task<bool> ConnectWithRetry()
@@ -173,7 +173,7 @@ public sealed class CstaClient : BaseCstaSignalRClient, ICstaClient
             _sessionCancellation = new CancellationTokenSource();
         }
 
-        await _sender.Send(new ConnectionStateUpdatedEvent(ConnectionStatus.Reconnecting));
+        await _sender.Send(new ConnectionStateUpdatedEvent(ConnectionStatus.Connecting));
 
         var isConnected = await ConnectWithRetryAsync(GetAccessToken, _sessionCancellation.Token);
 

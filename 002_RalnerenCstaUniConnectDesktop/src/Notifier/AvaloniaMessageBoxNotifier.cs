@@ -19,6 +19,16 @@ public sealed class AvaloniaMessageBoxNotifier : IMessageBoxNotifier
             Localization.Localizer.Translate("Dialog_LoginError_Message"));
     }
 
+    /// <summary>
+    /// A failed login after an expired session is shown with the login-error texts.
+    /// </summary>
+    public void ShowReloginError()
+    {
+        Dialog.ShowBlocking(
+            Localization.Localizer.Translate("Dialog_LoginError_Title"),
+            Localization.Localizer.Translate("Dialog_LoginError_Message"));
+    }
+
     public void ShowAuthorizationError()
     {
         Dialog.ShowBlocking(

@@ -30,13 +30,13 @@ internal static class Dialog
 
     /// <summary>
     /// Shows a warning dialog owned by the first visible window. When
-    /// <paramref name="standalone"/> is set, opens non-modal without an owner.
+    /// <paramref name="ownedByMainWindow"/> is false, opens non-modal without an owner.
     /// </summary>
-    public static async Task ShowAsync(string title, string message, bool standalone = false)
+    public static async Task ShowAsync(string title, string message, bool ownedByMainWindow = true)
     {
         // With no visible window, the owner is null and the dialog opens non-modal, centred on
         // screen.
-        var owner = standalone ? null : GetOwnerWindow();
+        var owner = ownedByMainWindow ? GetOwnerWindow() : null;
         var completion = new TaskCompletionSource();
 
         var ok = new Button
@@ -96,11 +96,11 @@ internal static class Dialog
 
     /// <summary>
     /// Shows a yes/no confirmation dialog and returns whether the user chose yes.
-    /// When <paramref name="standalone"/> is set, opens non-modal without an owner.
+    /// When <paramref name="ownedByMainWindow"/> is false, opens non-modal without an owner.
     /// </summary>
-    public static async Task<bool> ConfirmAsync(string title, string message, bool standalone = false)
+    public static async Task<bool> ConfirmAsync(string title, string message, bool ownedByMainWindow = true)
     {
-        var owner = standalone ? null : GetOwnerWindow();
+        var owner = ownedByMainWindow ? GetOwnerWindow() : null;
         var completion = new TaskCompletionSource<bool>();
 
         var yes = new Button

@@ -209,6 +209,8 @@ namespace Ralneren.Csta.UniConnect.Desktop.Shell
             }
 
             _updateService.UpdateReady += OnUpdateReady;
+            _ = _updateService.CheckAndApplyUpdatesAsync();
+            _appState.ConnectionStateUpdated += OnConnectionStateUpdated;
             _powerEvents.Suspending += OnSuspending;
             _powerEvents.Resumed += OnResumed;
             // The listener starts only after both handlers are attached, so the first sleep or
@@ -251,6 +253,18 @@ namespace Ralneren.Csta.UniConnect.Desktop.Shell
         {
             // Loaded can be raised off the UI thread, because startup runs on the thread pool.
             Dispatcher.UIThread.Post(RevealMainWindow);
+        }
+
+        private void OnConnectionStateUpdated(object sender, EventArgs e)
+        {
+            // Once the extension is monitored again, the tray drops the disconnected tooltip.
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (_trayIcon is not null && _appState.ConnectionState == ConnectionStatus.Monitoring)
+                {
+                    _trayIcon.ToolTipText = AppTitle;
+                }
+            });
         }
 
         private void OnUpdateReady(object sender, UpdateReadyEventArgs e)

@@ -84,7 +84,7 @@ namespace Ralneren.Csta.UniConnect.Desktop.ViewModels
         /// re-announces this flag.
         /// </summary>
         public bool PhoneNumberEnabled =>
-            !(_appState.ConnectionState == ConnectionStatus.Connected);
+            _appState.ConnectionState is not (ConnectionStatus.Connected or ConnectionStatus.Monitoring);
 
         /// <summary>
         /// Trunk and User have no setters here, so they are refreshed only once the app state

@@ -30,3 +30,26 @@ namespace Ralneren.Csta.UniConnect.Desktop.ViewModels
         public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 }
+
+namespace Ralneren.Csta.UniConnect.Desktop.ViewModels
+{
+    /// <summary>
+    /// ICommand wrapper over a delegate that takes the command parameter; a parameter of another
+    /// type arrives as default.
+    /// </summary>
+    public sealed class RelayCommand<T> : ICommand
+    {
+        private readonly Action<T?> _execute;
+
+        public RelayCommand(Action<T?> execute)
+        {
+            _execute = execute;
+        }
+
+        public event EventHandler? CanExecuteChanged { add { } remove { } }
+
+        public bool CanExecute(object? parameter) => true;
+
+        public void Execute(object? parameter) => _execute(parameter is T value ? value : default);
+    }
+}

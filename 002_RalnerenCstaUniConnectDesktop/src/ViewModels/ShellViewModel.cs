@@ -3,7 +3,7 @@
  * environment settings, and by exposing commands for saving, starting monitoring, re-login,
  * logout, closing, theme, language and account management. Events from the app state and the
  * authentication service are posted to the UI thread before they change bound properties. Start
- * first checks the session, then connects with retry, monitors the device and saves; errors are
+ * first checks the session, then saves, connects with retry and monitors the device; errors are
  * logged and shown through the notifier. The connection state drives both the status brush and
  * whether Start is enabled.
  */
@@ -12,7 +12,6 @@ namespace Ralneren.Csta.UniConnect.Desktop.ViewModels;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Ralneren.Csta.UniConnect.Desktop.Observers;
 using Ralneren.Csta.UniConnect.Desktop.Theming;
 using Ralneren.Csta.UniConnect.DomainServices;
 using Ralneren.Csta.UniConnect.DomainServices.Configuration;
@@ -206,13 +205,13 @@ public sealed class ShellViewModel : ViewModelBase {
         }
 
         try {
-            // Monitoring and saving happen only after a successful connection; a false result ends
+            // The CSTA client monitors and dials the saved extension, so the settings are saved
+            // first. Monitoring happens only after a successful connection; a false result ends
             // the method without any message.
+            Save();
             var connectionEstablished = await _cstaClient.ConnectWithRetry();
             if (connectionEstablished) {
                 await _cstaClient.MonitorDevice();
-                // Saving here persists the settings that just worked and clears SaveEnabled.
-                Save();
             }
         } catch (HubException e) {
             _logger.LogError(e, "Error while connecting to CSTA server");
@@ -246,11 +245,12 @@ public sealed class ShellViewModel : ViewModelBase {
     }
 
     private void UpdateConnectionStatus() {
-        // Connected and Connecting both disable Start. Every other state enables Start only when
-        // the phone number is valid; for example, Disconnected with an invalid number keeps Start
+        // Connected, Monitoring and Connecting disable Start. Every other state enables Start only
+        // when the phone number is valid; for example, Disconnected with an invalid number keeps Start
         // disabled.
         switch (_appState.ConnectionState) {
             case ConnectionStatus.Connected:
+            case ConnectionStatus.Monitoring:
                 ConnectionBrush = Connected;
                 StartEnabled = false;
                 break;

@@ -18,7 +18,7 @@ public sealed class ConnectionStateUpdatedEventHandler : IRequestHandler<Connect
     {
         _appState.UpdateConnectionState(request.State);
 
-        if (request.State == ConnectionStatus.CompleteClosed)
+        if (request.State == ConnectionStatus.ConnectionClosed)
         {
             _mainForm.NotifyOnConnectionClosed();
         }

@@ -1,7 +1,7 @@
 /*
  * Handles the hotkey event by cleaning the captured text with the number formatter and dialling
  * the result through the CSTA client, but only while the app state reports the connection as
- * Online.
+ * Monitoring.
  */
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,7 +30,7 @@ namespace Ralneren.Csta.UniConnect.DomainServices.Handlers
         {
             // Checked on each event: in any other connection state the event is dropped, with no
             // call, log entry or retry.
-            if (_appState.ConnectionState == ConnectionStatus.Online)
+            if (_appState.ConnectionState == ConnectionStatus.Monitoring)
             {
                 await _cstaClient.MakeCall(_numberFormatter.FormatNumber(request.Data));
             }

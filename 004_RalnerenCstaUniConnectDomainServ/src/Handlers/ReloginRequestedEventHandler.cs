@@ -89,9 +89,9 @@ namespace Ralneren.Csta.UniConnect.DomainServices.Handlers
                 _logger.LogInformation("Logged in again after the login session expired.");
 
                 // One flag serves first as "should connect" and then as "did connect". For
-                // example, an already Online state gives false, so both connect and monitor are
+                // example, an already Monitoring state gives false, so both connect and monitor are
                 // skipped.
-                bool hubConnected = _appState.ConnectionState != ConnectionStatus.Online
+                bool hubConnected = _appState.ConnectionState != ConnectionStatus.Monitoring
                                     && _appState.IsPhoneNumberValid();
 
                 if (hubConnected)

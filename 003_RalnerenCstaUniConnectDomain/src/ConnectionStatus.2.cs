@@ -1,9 +1,0 @@
-namespace Ralneren.Csta.UniConnect.Domain;
-
-public enum ConnectionStatus
-{
-    Disconnected,
-    Connecting,
-    Connected,
-    ConnectionClosed
-}

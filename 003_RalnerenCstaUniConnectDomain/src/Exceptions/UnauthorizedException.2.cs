@@ -1,8 +1,0 @@
-using System;
-
-namespace Ralneren.Csta.UniConnect.Domain.Exceptions;
-
-public sealed class UnauthorizedException : Exception
-{
-    public UnauthorizedException() : base() { }
-}
