@@ -26,7 +26,9 @@ public partial class App : Application
         {
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             var services = ServiceConfiguration.Build();
-            desktop.Exit += (_, _) => (services as IDisposable)?.Dispose();
+            // The CSTA client disposes only asynchronously. The provider is disposed on the thread
+            // pool, where no awaited step needs the UI thread, and waited for so the log is flushed.
+            desktop.Exit += (_, _) => Task.Run(async () => await ((IAsyncDisposable)services).DisposeAsync()).Wait();
 
             var configurationManager = services.GetRequiredService<IConfigurationManager>();
             ThemeApplier.Apply(configurationManager.Theme);

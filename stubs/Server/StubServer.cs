@@ -3,7 +3,8 @@
  * product's server. It holds just enough OpenID Connect for a native client (authorization code
  * with PKCE over a loopback redirect, signed JWTs, refresh tokens), the CSTA SignalR hub at /csta,
  * and the two third-party contact routes. Users, contacts and integrations come from
- * stubsettings.json; everything else lives in memory.
+ * stubsettings.json; the signing key is kept in a file beside the program; everything else lives
+ * in memory.
  */
 using System.Collections.Concurrent;
 using System.Net;
@@ -28,7 +29,15 @@ public static class StubServer
         // Settings and logos sit beside the program; the command line still overrides the settings.
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         builder.Configuration.AddJsonFile("stubsettings.json").AddCommandLine(args);
-        var key = new RsaSecurityKey(RSA.Create(2048)) { KeyId = "stub-signing-key" };
+        // The signing key is written once beside the program and read back on later starts, so
+        // tokens issued before a restart stay valid.
+        var rsa = RSA.Create(2048);
+        var keyFile = Path.Combine(AppContext.BaseDirectory, "signing-key.pem");
+        if (File.Exists(keyFile))
+            rsa.ImportFromPem(File.ReadAllText(keyFile));
+        else
+            File.WriteAllText(keyFile, rsa.ExportRSAPrivateKeyPem());
+        var key = new RsaSecurityKey(rsa) { KeyId = "stub-signing-key" };
         builder.Services.AddSignalR();
         builder.Services.AddAuthorization();
         builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(options =>

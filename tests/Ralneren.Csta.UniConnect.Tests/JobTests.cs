@@ -158,6 +158,20 @@ public sealed class JobTests
     }
 
     [Fact]
+    public async Task ServerBackWithinTheRetries_IsReconnectedAndMonitoredAgain()
+    {
+        var (server, url) = await Stub.StartAsync();
+        var app = TestApp.Create(url, s => s.Extension = "201");
+        await app.StartMonitoringAsync();
+
+        await server.DisposeAsync();
+        await Stub.WaitUntil(() => app.State.ConnectionState == ConnectionStatus.Connecting);
+        (server, _) = await Stub.StartAsync("--Urls", url.Replace("localhost", "127.0.0.1"));
+        await using (server)
+            await Stub.WaitUntil(() => app.State.ConnectionState == ConnectionStatus.Monitoring);
+    }
+
+    [Fact]
     public async Task ExpiredSession_IsRenewedByRelogin_WhichMonitorsAgain()
     {
         var server = await Stub.UrlAsync();

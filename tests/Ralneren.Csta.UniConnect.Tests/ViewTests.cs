@@ -4,6 +4,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
@@ -42,12 +43,17 @@ public sealed class ViewTests
         root.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text ?? "").ToArray();
 
     [AvaloniaFact]
-    public void MainWindow_ShowsTexts_AndSwitchesLanguageThemeAndHotkeyLabel()
+    public void MainWindow_ShowsTextsAndAConnectionMadeBeforeIt_AndSwitchesLanguageThemeAndHotkeyLabel()
     {
         var home = UseTempHome();
-        var model = ServiceConfiguration.Build().GetRequiredService<ShellViewModel>();
+        var services = ServiceConfiguration.Build();
+        services.GetRequiredService<IAppState>().UpdateConnectionState(ConnectionStatus.Monitoring);
+        var model = services.GetRequiredService<ShellViewModel>();
         var window = new MainWindow { DataContext = model };
         window.Show();
+
+        Assert.False(model.StartEnabled);
+        Assert.Equal(Color.Parse("#93C156"), ((ISolidColorBrush)model.ConnectionBrush).Color);
 
         Assert.True(AssetLoader.Exists(new Uri("avares://Uni-Connect.Desktop/Assets/uni-connect.ico")));
         Assert.Subset(Texts(window).ToHashSet(), new HashSet<string> { "Save", "Start", "Main number", "Extension", "F2" });
@@ -85,7 +91,14 @@ public sealed class ViewTests
         Assert.IsType<PreLoginWindow>(lifetime.MainWindow);
         await Stub.WaitUntil(() => lifetime.MainWindow is MainWindow);
         var model = (ShellViewModel)lifetime.MainWindow!.DataContext!;
+        // The hub refuses the empty extension; typing a valid one enables Start again.
+        model.StartCommand.Execute(null);
+        await Stub.WaitUntil(() => model.StartCommand.CanExecute(null));
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(model.StartEnabled);
         model.Click2Dial.PhoneNumber = "201";
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(model.StartEnabled);
         model.StartCommand.Execute(null);
         await Stub.WaitUntil(() => state.ConnectionState == ConnectionStatus.Monitoring);
         Assert.False(model.StartEnabled);

@@ -48,7 +48,7 @@ public sealed class ShellViewModel : ViewModelBase {
     private readonly ILogger<ShellViewModel> _logger;
     /// <summary>
     /// Start begins enabled so it can be clicked before any Loaded event. The brush starts as
-    /// Disconnected until the first ConnectionStateUpdated event arrives.
+    /// Disconnected unless the constructor finds another connection state.
     /// </summary>
     private bool _saveEnabled;
     private bool _startEnabled = true;
@@ -94,11 +94,20 @@ public sealed class ShellViewModel : ViewModelBase {
         // for the current authentication server.
         OpenAccountManagementCommand = new RelayCommand(OpenAccountManagement, () => AccountManagementAvailable);
 
-        // Loaded re-enables Start, and any app-state change enables Save. Each handler posts its
-        // work to the UI thread, so PropertyChanged is raised there.
+        // Loaded re-enables Start, and any app-state change enables Save and applies the Start
+        // rule to the changed extension. Each handler posts its work to the UI thread, so
+        // PropertyChanged is raised there.
         _appState.Loaded += (_, _) => Dispatcher.UIThread.Post(() => StartEnabled = true);
-        _appState.Changed += (_, _) => Dispatcher.UIThread.Post(() => SaveEnabled = true);
+        _appState.Changed += (_, _) => Dispatcher.UIThread.Post(() => {
+            SaveEnabled = true;
+            UpdateConnectionStatus();
+        });
         _appState.ConnectionStateUpdated += (_, _) => Dispatcher.UIThread.Post(UpdateConnectionStatus);
+        // Monitoring can start before the window is created; a connection made by then is shown
+        // now, while Disconnected keeps the enabled Start.
+        if (_appState.ConnectionState != ConnectionStatus.Disconnected) {
+            UpdateConnectionStatus();
+        }
         // IsSessionExpired has no backing field, so bindings refresh only when PropertyChanged is
         // raised for it here.
         _authenticationService.SessionStateChanged +=
