@@ -34,10 +34,11 @@ public sealed class OperationSystemIntegrationService(
         // The whole string has no arguments of its own. It may still be a document an
         // application is registered for (say, a spreadsheet named in a contact screen
         // rule), which macOS and Linux answer to the opener; on Windows the path is
-        // started directly, exactly as it is.
+        // started directly, exactly as it is. The opener gets the path without its quotes and
+        // surrounding blanks.
         if (remainder is null && platform != HostPlatform.Windows)
         {
-            return new LaunchPlan(platform == HostPlatform.MacOS ? MacOpener : LinuxOpener, target,
+            return new LaunchPlan(platform == HostPlatform.MacOS ? MacOpener : LinuxOpener, file,
                 false, false);
         }
 

@@ -73,9 +73,16 @@ internal static class SingleInstance
                     // Connections are handled one at a time. Subscribers run synchronously on this
                     // thread, so a slow handler delays the next activation.
                     using var conn = server.Accept();
-                    var payload = ReadAll(conn);
-                    // An empty message is reported as null, meaning activation without a payload.
-                    ActivationRequested?.Invoke(string.IsNullOrEmpty(payload) ? null : payload);
+                    try
+                    {
+                        var payload = ReadAll(conn);
+                        // An empty message is reported as null, meaning activation without a payload.
+                        ActivationRequested?.Invoke(string.IsNullOrEmpty(payload) ? null : payload);
+                    }
+                    catch (Exception)
+                    {
+                        // A failed read or handler loses this activation only; listening goes on.
+                    }
                 }
             }
             catch (Exception)

@@ -136,6 +136,7 @@ public sealed class RuleTests
     [InlineData("https://x.example/", true, "Windows", "https://x.example/", null, false)]
     [InlineData("\"/opt/pop up/app\" --call 123", false, "Linux", "/opt/pop up/app", "--call 123", true)]
     [InlineData("/opt/report.ods", false, "MacOS", "/usr/bin/open", "/opt/report.ods", false)]
+    [InlineData(" \"/opt/pop up/report.ods\" ", false, "Linux", "xdg-open", "/opt/pop up/report.ods", false)]
     public void PopUpLaunch_SplitsProgramFromArguments_PerPlatform(string target, bool isUrl, string platform,
         string file, string? argument, bool isCommandLine)
     {

@@ -60,7 +60,8 @@ public sealed class AuthenticationService : IAuthenticationService
     }
 
     /// <summary>
-    /// Every call redeems the stored refresh token; before Login it is the empty string.
+    /// Every call redeems the stored refresh token; before Login it is the empty string. A new
+    /// refresh token in the response replaces the stored one.
     /// </summary>
     public async Task<string> GetAccessToken()
     {
@@ -69,6 +70,11 @@ public sealed class AuthenticationService : IAuthenticationService
         if (result.IsError)
         {
             throw new AuthenticationException();
+        }
+
+        if (!string.IsNullOrEmpty(result.RefreshToken))
+        {
+            _refreshToken = result.RefreshToken;
         }
 
         return result.AccessToken;

@@ -102,11 +102,20 @@ public sealed class AuthenticationService : IAuthenticationService
         if (result.IsError)
             throw new AuthenticationException();
 
-        _claims = [];
-        _refreshToken = string.Empty;
-        _identityToken = string.Empty;
-        _accessToken = string.Empty;
-        _accessTokenExpiration = default;
+        // Cleared under the lock, so a refresh in flight cannot store its tokens after this.
+        await _tokenLock.WaitAsync();
+        try
+        {
+            _claims = [];
+            _refreshToken = string.Empty;
+            _identityToken = string.Empty;
+            _accessToken = string.Empty;
+            _accessTokenExpiration = default;
+        }
+        finally
+        {
+            _tokenLock.Release();
+        }
     }
 
     public async Task<string> GetAccessToken()

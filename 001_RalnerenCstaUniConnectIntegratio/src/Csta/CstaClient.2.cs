@@ -79,8 +79,8 @@ public sealed class CstaClient : BaseCstaSignalRClient, ICstaClient
 
         if (message.PrivateData?.UserInputs != null)
         {
-            // Add throws if the same linkage id is delivered twice before it is cleared.
-            _userInputDictionary.Add(message.CallLinkageData.GlobalCallData.GlobalCallLinkageId, message.PrivateData.UserInputs);
+            // A second delivery for the same linkage id, before it is cleared, replaces the inputs.
+            _userInputDictionary[message.CallLinkageData.GlobalCallData.GlobalCallLinkageId] = message.PrivateData.UserInputs;
         }
 
         // Pops up on ringing only when the pop-up-on-answer setting is off; otherwise Established

@@ -259,8 +259,8 @@ public sealed class MacKeyboardHook(
             logger.LogInformation("Hotkey activated, clipboard: {data}", clipboard);
 
             // The text is sent even when it is empty, since an empty pasteboard gives an empty
-            // string and not a skip.
-            sender.Send(new HookActivatedEvent(clipboard));
+            // string and not a skip. This thread waits for the dial, so a failure reaches the catch.
+            sender.Send(new HookActivatedEvent(clipboard)).GetAwaiter().GetResult();
         } catch (Exception ex) {
             logger.LogError(ex, "macOS hotkey copy/dispatch failed.");
         } finally {

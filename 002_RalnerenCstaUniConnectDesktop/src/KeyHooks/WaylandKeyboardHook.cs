@@ -330,9 +330,9 @@ public sealed class WaylandKeyboardHook : IKeyboardHook
             using var process = Process.Start(startInfo);
             if (process == null) return null;
 
-            // Standard output is read to the end before waiting, so a child that fills the pipe
-            // cannot block while we wait for it to exit.
-            var output = process.StandardOutput.ReadToEnd();
+            // Standard output is read while we wait, so a child that fills the pipe cannot block,
+            // and one that stalls with its output open cannot hold us past the timeout.
+            var output = process.StandardOutput.ReadToEndAsync();
             // After 5000 ms the child is killed and treated as giving no output.
             if (!process.WaitForExit(5000))
             {
@@ -342,7 +342,7 @@ public sealed class WaylandKeyboardHook : IKeyboardHook
 
             // A non-zero exit yields null, which lets ReadPrimarySelection fall back to the
             // regular clipboard.
-            return process.ExitCode == 0 ? output : null;
+            return process.ExitCode == 0 ? output.Result : null;
         }
         catch (Exception ex)
         {

@@ -263,10 +263,12 @@ internal sealed class AppShell : IMainForm
             {
                 _logger.LogInformation("Machine resumed from sleep — reconnecting CSTA session.");
 
-                await _cstaClient.ConnectWithRetry();
-                // Monitoring is re-established after the connection, since a new session has no
-                // monitored device.
-                await _cstaClient.MonitorDevice();
+                // Monitoring is re-established after a successful connection, since a new session
+                // has no monitored device.
+                if (await _cstaClient.ConnectWithRetry())
+                {
+                    await _cstaClient.MonitorDevice();
+                }
             }
             catch (Exception ex)
             {
@@ -331,7 +333,15 @@ internal sealed class AppShell : IMainForm
     {
         if (TelUri.IsTelUri(uri))
         {
-            _ = HandleTelRequestAsync(uri);
+            // Before the main window exists the link waits for it, as on the macOS path.
+            if (_mainWindow is null)
+            {
+                _pendingTelUri = uri;
+            }
+            else
+            {
+                _ = HandleTelRequestAsync(uri);
+            }
             return;
         }
 
@@ -627,7 +637,8 @@ internal sealed class AppShell : IMainForm
     {
         try
         {
-            return new WindowIcon(AssetLoader.Open(new Uri(IconUri)));
+            using var stream = AssetLoader.Open(new Uri(IconUri));
+            return new WindowIcon(stream);
         }
         catch (Exception)
         {

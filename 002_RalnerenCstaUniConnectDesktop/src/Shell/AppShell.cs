@@ -431,7 +431,15 @@ namespace Ralneren.Csta.UniConnect.Desktop.Shell
             // sends, just brings the window forward.
             if (TelUri.IsTelUri(uri))
             {
-                _ = HandleTelRequestAsync(uri);
+                // Before the main window exists the link waits for it, as on the macOS path.
+                if (_mainWindow is null)
+                {
+                    _pendingTelUri = uri;
+                }
+                else
+                {
+                    _ = HandleTelRequestAsync(uri);
+                }
             }
             else
             {
@@ -763,7 +771,8 @@ namespace Ralneren.Csta.UniConnect.Desktop.Shell
             {
                 // AssetLoader.Open throws when the asset is missing; the catch turns that into a
                 // null icon, so the window and tray show without one.
-                return new WindowIcon(AssetLoader.Open(new Uri(IconUri)));
+                using var stream = AssetLoader.Open(new Uri(IconUri));
+                return new WindowIcon(stream);
             }
             catch (Exception)
             {

@@ -146,15 +146,17 @@ public sealed class ShellViewModel : ViewModelBase
 
     /// <summary>
     /// Connect, then monitor, then save; settings are persisted only once monitoring has started
-    /// without error.
+    /// without error. A connection that is not established after the retries ends the method.
     /// </summary>
     private async Task StartAsync()
     {
         try
         {
-            await _cstaClient.ConnectWithRetry();
-            await _cstaClient.MonitorDevice();
-            Save();
+            if (await _cstaClient.ConnectWithRetry())
+            {
+                await _cstaClient.MonitorDevice();
+                Save();
+            }
         }
         catch (Microsoft.AspNetCore.SignalR.HubException ex)
         {
