@@ -28,7 +28,7 @@ public sealed class NumberFormatter : INumberFormatter
             var countryCode = _configurationManager.CountryCode;
             number = number.Replace(" ", "").Replace("-", "")
                 .Replace(")", "").Replace("(", "")
-                .Replace("/", "").ToString();
+                .Replace("/", "");
 
             number = number.Trim();
 

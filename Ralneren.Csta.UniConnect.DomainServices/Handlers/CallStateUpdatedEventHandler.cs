@@ -109,7 +109,7 @@ public sealed class CallStateUpdatedEventHandler : IRequestHandler<CallStateUpda
         {
             return _configurationManager.PopUpSup;
         }
-        if (number.Length > 0 & number.Length < 8)
+        if (number.Length > 0 && number.Length < 8)
         {
             return _configurationManager.PopUpInt;
         }
@@ -127,7 +127,6 @@ public sealed class CallStateUpdatedEventHandler : IRequestHandler<CallStateUpda
 
     private async Task<string> GetPopUpFromIntegration(string number)
     {
-        var contactInformation = await _thirdPartyClient.GetContactInformationAsync(_appState.Integration, number);
-        return contactInformation;
+        return await _thirdPartyClient.GetContactInformationAsync(_appState.Integration, number);
     }
 }
