@@ -77,13 +77,13 @@ public sealed class OperationSystemIntegrationService(
         // Walk the spaces from the first one: the shortest prefix that resolves is the
         // executable, and everything after it is the unparsed remainder handed over as
         // one command line, arguments and all.
-        var furthestSpace = -1;
+        var firstSpace = -1;
         var spaceIndex = trimmed.IndexOf(' ');
         while (spaceIndex >= 0)
         {
-            if (furthestSpace < 0)
+            if (firstSpace < 0)
             {
-                furthestSpace = spaceIndex;
+                firstSpace = spaceIndex;
             }
 
             var candidate = trimmed[..spaceIndex];
@@ -96,16 +96,16 @@ public sealed class OperationSystemIntegrationService(
         }
 
         // An unquoted path with spaces and no arguments, which exists as a whole.
-        if (furthestSpace >= 0 && File.Exists(trimmed))
+        if (firstSpace >= 0 && File.Exists(trimmed))
         {
             return (trimmed, null);
         }
 
         // Nothing on disk to split on: a bare executable name resolved through PATH.
         // Split at the first space so program+flags keep their normal meaning.
-        if (furthestSpace >= 0)
+        if (firstSpace >= 0)
         {
-            return (trimmed[..furthestSpace], NormaliseRemainder(trimmed[(furthestSpace + 1)..]));
+            return (trimmed[..firstSpace], NormaliseRemainder(trimmed[(firstSpace + 1)..]));
         }
 
         return (trimmed, null);
