@@ -747,7 +747,7 @@ namespace Ralneren.Csta.UniConnect.Desktop.Shell
                 // Uses the same all-digits rule as the tray label.
                 if (string.IsNullOrEmpty(dialText) || !dialText.All(char.IsDigit))
                 {
-                    await Dialog.ShowAsync("Uni-Connect", "Udklipsholderen indeholder ikke et gyldigt telefonnummer.", ownedByMainWindow: false);
+                    await Dialog.ShowAsync(AppTitle, "Udklipsholderen indeholder ikke et gyldigt telefonnummer.", ownedByMainWindow: false);
                     return;
                 }
 
@@ -760,7 +760,7 @@ namespace Ralneren.Csta.UniConnect.Desktop.Shell
             {
                 _logger.LogError(ex, "Failed to call {number} from tray", dialText);
                 // dialText is still null here if the clipboard read itself threw.
-                await Dialog.ShowAsync("Uni-Connect", Localizer.Format("Call_Failed_Message", dialText), ownedByMainWindow: false);
+                await Dialog.ShowAsync(AppTitle, Localizer.Format("Call_Failed_Message", dialText), ownedByMainWindow: false);
 
             }
         }

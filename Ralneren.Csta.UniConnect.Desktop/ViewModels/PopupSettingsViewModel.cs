@@ -130,7 +130,7 @@ namespace Ralneren.Csta.UniConnect.Desktop.ViewModels
                 LoadLogo(item);
             }
 
-            var selected = System.Linq.Enumerable.FirstOrDefault(IntegrationItems, i => i.Key == _appState.Integration)
+            var selected = IntegrationItems.FirstOrDefault(i => i.Key == _appState.Integration)
                            ?? IntegrationItems[0];
             // Sets the field directly instead of through the setter, so a rebuild never writes
             // back to app state or calls NotifyStateChanged.
